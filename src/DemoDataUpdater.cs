@@ -73,7 +73,7 @@ namespace ASPxDemosUpdater {
 			var slnContent = File.ReadAllText(slnFilePath);
 			// The language is taken from the path, so a solution outside a \CS\ folder gets the VB
 			// project entry.
-			var isCsProject = slnFilePath.IndexOf(@"\CS\", StringComparison.InvariantCultureIgnoreCase) > -1;
+			var isCsProject = slnFilePath.Replace('/', '\\').IndexOf(@"\CS\", StringComparison.InvariantCultureIgnoreCase) > -1;
 			var isWebSite = slnContent.IndexOf(WebSiteProjectTypeGuid, StringComparison.InvariantCultureIgnoreCase) > -1;
 			var updatedSlnContent = GetUpdatedSolutionFileContent(slnContent, isCsProject, isWebSite);
 			// Null or empty content means a marker was not found, and the file is left unchanged.
