@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ASPxDemosUpdater;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -43,7 +45,19 @@ namespace ASPxDemosUpdater.Tests {
             return output.ToString();
         }
 
+        readonly List<Tuple<string, string>> registryValues = new List<Tuple<string, string>>();
+
+        /// <summary>
+        /// Sets an HKEY_LOCAL_MACHINE value (Mono keeps it in files) until the sandbox is disposed.
+        /// </summary>
+        public void SetRegistryValue(string key, string name, string value) {
+            Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + key, name, value);
+            registryValues.Add(Tuple.Create(key, name));
+        }
+
         public void Dispose() {
+            foreach(var value in registryValues)
+                Registry.LocalMachine.OpenSubKey(value.Item1, true).DeleteValue(value.Item2);
             if(Directory.Exists(Root))
                 Directory.Delete(Root, true);
         }
