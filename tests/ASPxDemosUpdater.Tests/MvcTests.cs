@@ -113,6 +113,26 @@ namespace ASPxDemosUpdater.Tests {
             }
         }
 
+        [Theory]
+        [InlineData("public class Cart { }", true)]
+        [InlineData("public class Cart {", false)]
+        public void ProjectOnAnotherFrameworkIsBuilt(string code, bool builds) {
+            using(var box = new Sandbox()) {
+                WriteProject(box, "4.5");
+                box.Write(App + "Cart.cs", code);
+                WriteMvc5Packages(box);
+
+                var log = box.Install("Web");
+                Assert.Equal(builds, log.Contains("project is updated by MvcProjectUpdater"));
+                Assert.Equal(builds, File.Exists(box[App + "bin/Shop.dll"]));
+                Assert.Equal(builds, File.Exists(box[App + "bin/System.Web.Mvc.dll"]));
+                Assert.Equal(builds, box.Read(App + "packages.config").Contains("version=\"5.2.7\" targetFramework=\"net472\""));
+                Assert.Contains("<TargetFrameworkVersion>v4.5</TargetFrameworkVersion>", box.Read(App + "Shop.csproj"));
+                Assert.Contains("System.Web.Mvc, Version=5.2.7.0", box.Read(App + "Shop.csproj"));
+                Assert.Contains("targetFramework=\"4.7.2\"", box.Read(App + "Web.config"));
+            }
+        }
+
         [Fact]
         public void WithoutRepositoryTheMvcUpdaterIsSkipped() {
             using(var box = new Sandbox()) {
