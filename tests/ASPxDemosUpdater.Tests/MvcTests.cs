@@ -16,6 +16,7 @@ namespace ASPxDemosUpdater.Tests {
         internal static void WriteProject(Sandbox box, string framework, string mvcVersion = "5.2.3.0", string folder = App) {
             box.Write(folder + "Shop.csproj", $@"<Project ToolsVersion=""12.0"" xmlns=""http://schemas.microsoft.com/developer/msbuild/2003"">
   <PropertyGroup>
+    <ProjectGuid>{{5D6E7F80-1A2B-4C3D-8E9F-0A1B2C3D4E5F}}</ProjectGuid>
     <ProjectTypeGuids>{{349C5851-65DF-11DA-9384-00065B846F21}};{{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}}</ProjectTypeGuids>
     <OutputType>Library</OutputType>
     <AssemblyName>Shop</AssemblyName>
@@ -134,6 +135,29 @@ namespace ASPxDemosUpdater.Tests {
         }
 
         [Fact]
+        public void ProjectsOfTheSolutionThatReferenceItGetItsBinAssemblies() {
+            using(var box = new Sandbox()) {
+                WriteProject(box, "4.7.2");
+                File.WriteAllText(box[App + "Shop.csproj"], box.Read(App + "Shop.csproj").Replace("<Compile Include", "<Content Include=\"..\\Shop.sln\" /><Compile Include"));
+                box.Write("Demos/Web/Shop.sln", "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Lib\", \"Lib\\Lib.csproj\", \"{0C0C0C0C-0000-4000-8000-000000000000}\"\r\nEndProject\r\n");
+                const string lib = "<Project ToolsVersion=\"12.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup>" +
+                    "<Reference Include=\"System.Web.Mvc, Version=5.2.3.0\"><HintPath>..\\packages\\System.Web.Mvc.dll</HintPath></Reference>" +
+                    "<ProjectReference Include=\"..\\Shop\\Shop.csproj\"><Project>{5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f}</Project></ProjectReference></ItemGroup>" +
+                    "<Import Project=\"$(MSBuildExtensionsPath32)\\Microsoft\\VisualStudio\\v10.0\\WebApplications\\Microsoft.WebApplication.targets\" /></Project>";
+                box.Write("Demos/Web/Lib/Lib.csproj", lib);
+                box.Write("Demos/Web/Other/Other.csproj", lib.Replace("{5d6e", "{0000"));
+                WriteMvc5Packages(box);
+
+                box.Install("Web");
+                var text = box.Read("Demos/Web/Lib/Lib.csproj");
+                Assert.Contains("Include=\"System.Web.Mvc, Version=5.2.7.0\"", text);
+                Assert.Contains("<HintPath>" + Path.Combine("..", "Shop", "bin", "System.Web.Mvc.dll") + "</HintPath>", text);
+                Assert.Contains(@"v10.0\WebApplications\Microsoft.WebApplication.targets"" />", text);
+                Assert.Equal(lib.Replace("{5d6e", "{0000"), box.Read("Demos/Web/Other/Other.csproj"));
+            }
+        }
+
+        [Fact]
         public void WithoutRepositoryTheMvcUpdaterIsSkipped() {
             using(var box = new Sandbox()) {
                 WriteProject(box, "4.7.2");
@@ -161,11 +185,12 @@ namespace ASPxDemosUpdater.Tests {
 
                 var project = XDocument.Load(box[App + "Shop.csproj"]).Root;
                 var ns = project.Name.Namespace;
-                var typeGuids = project.Element(ns + "PropertyGroup").Elements().Take(2).ToArray();
-                Assert.Null(typeGuids[0].Attribute("Condition"));
-                Assert.Equal("ProjectTypeGuids", typeGuids[1].Name.LocalName);
-                Assert.Equal(" '$(VisualStudioVersion)' == '11.0' ", typeGuids[1].Attribute("Condition").Value);
-                Assert.StartsWith(MvcProjectUtils.Mvc4ProjectTypeGuid + ";", typeGuids[1].Value);
+                var typeGuids = project.Descendants(ns + "ProjectTypeGuids").First();
+                var mvc4TypeGuids = (XElement)typeGuids.NextNode;
+                Assert.Null(typeGuids.Attribute("Condition"));
+                Assert.Equal(typeGuids.Name, mvc4TypeGuids.Name);
+                Assert.Equal(" '$(VisualStudioVersion)' == '11.0' ", mvc4TypeGuids.Attribute("Condition").Value);
+                Assert.StartsWith(MvcProjectUtils.Mvc4ProjectTypeGuid + ";", mvc4TypeGuids.Value);
                 var references = project.Descendants(ns + "Reference").Select(r => r.Attribute("Include").Value).ToArray();
                 Assert.Contains("System.Web.Mvc, Version=4.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35", references);
                 Assert.Contains("DevExpress.Web.Mvc.v18.2, Version=18.2.3.0", references);
