@@ -3,6 +3,7 @@
  * function the demo updater calls (DemoDataUpdater.InsertDemoDataDllToBin). Built as libKernel32.so;
  * ASPxDemosUpdater.dll.config maps Kernel32.dll to it.
  */
+#include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <unistd.h>
@@ -12,32 +13,21 @@ static char *to_path(const uint16_t *text) {
 	size_t length = 0;
 	while(text[length])
 		length++;
-	char *path = malloc(length * 3 + 1), *out = path;
-	if(!path)
+	size_t inLeft = length * 2, outLeft = length * 3;
+	char *in = (char *)text, *path = calloc(outLeft + 1, 1), *out = path;
+	iconv_t converter = iconv_open("UTF-8", "UTF-16LE");
+	if(converter == (iconv_t)-1) {
+		free(path);
 		return NULL;
-	for(size_t i = 0; i < length; i++) {
-		uint32_t c = text[i];
-		if(c >= 0xD800 && c < 0xDC00 && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (text[++i] - 0xDC00);
-		if(c == '\\')
-			c = '/';
-		if(c < 0x80) {
-			*out++ = (char)c;
-		} else if(c < 0x800) {
-			*out++ = (char)(0xC0 | c >> 6);
-			*out++ = (char)(0x80 | (c & 0x3F));
-		} else if(c < 0x10000) {
-			*out++ = (char)(0xE0 | c >> 12);
-			*out++ = (char)(0x80 | (c >> 6 & 0x3F));
-			*out++ = (char)(0x80 | (c & 0x3F));
-		} else {
-			*out++ = (char)(0xF0 | c >> 18);
-			*out++ = (char)(0x80 | (c >> 12 & 0x3F));
-			*out++ = (char)(0x80 | (c >> 6 & 0x3F));
-			*out++ = (char)(0x80 | (c & 0x3F));
-		}
 	}
-	*out = 0;
+	if(path && iconv(converter, &in, &inLeft, &out, &outLeft) == (size_t)-1) {
+		free(path);
+		path = NULL;
+	}
+	iconv_close(converter);
+	for(out = path; out && *out; out++)
+		if(*out == '\\')
+			*out = '/';
 	return path;
 }
 
