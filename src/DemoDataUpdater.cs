@@ -114,10 +114,7 @@ namespace ASPxDemosUpdater {
 			if(File.Exists(targetFile)) {
 				File.Delete(targetFile);
 			}
-			// The return value of CreateHardLink is not checked, so true is returned whenever a
-			// source dll was found.
-			CreateHardLink(targetFile, dllFile, IntPtr.Zero);
-			return true;
+			return CreateHardLink(targetFile, dllFile, IntPtr.Zero);
 		}
 
 		public static bool UpdateDemoDataProjectFile(string projectFilePath) {
@@ -137,10 +134,10 @@ namespace ASPxDemosUpdater {
 		/// </summary>
 		protected internal static string GetUpdatedSolutionFileContent(string slnFileContent, bool isCsProject, bool isWebSite) {
 			if(isWebSite) {
-				// When the marker is absent IndexOf gives -1, so the index becomes Length - 1 of
-				// the marker string, a small offset that is nearly always below the file length.
+				// When the marker is absent IndexOf gives -1, so the index falls below the marker's
+				// length.
 				int projectSectionMarkerIndex = slnFileContent.IndexOf(StartProjectSectionMarker) + StartProjectSectionMarker.Length;
-				if(slnFileContent.Length <= projectSectionMarkerIndex) {
+				if(projectSectionMarkerIndex < StartProjectSectionMarker.Length || slnFileContent.Length <= projectSectionMarkerIndex) {
 					return null;
 				}
 				// Already-updated web site solutions are returned unchanged before any dependency
@@ -154,9 +151,10 @@ namespace ASPxDemosUpdater {
 			// The dependency section goes just before the last EndProject, i.e. inside the final
 			// project block.
 			int endProjectIndex = slnFileContent.LastIndexOf(EndProjectMarker);
-			if(slnFileContent.Length <= endProjectIndex) {
+			if(endProjectIndex < 0 || slnFileContent.Length <= endProjectIndex) {
 				return null;
 			}
+			string slnFileContentWithoutDependency = slnFileContent;
 			slnFileContent = slnFileContent.Insert(endProjectIndex, DemoDataDependency);
 
 			// Recomputed after the insert, because the inserted dependency text shifted the
@@ -168,10 +166,10 @@ namespace ASPxDemosUpdater {
 
 			string projectReference = GetDemoDataProjectReference(isCsProject);
 			// Trims the trailing quote and EndProject, so the check matches the project line even
-			// when its closing differs.
+			// when its closing differs. A solution that holds it already has the dependency too.
 			string projectReferenceVerify = projectReference.Substring(0, projectReference.Length - "\"\r\nEndProject".Length);
 			if(slnFileContent.Contains(projectReferenceVerify)) {
-				return slnFileContent;
+				return slnFileContentWithoutDependency;
 			}
 			// The Web.DemoData project entry is appended right after the final EndProject.
 			slnFileContent = slnFileContent.Insert(endProjectIndex2, projectReference);

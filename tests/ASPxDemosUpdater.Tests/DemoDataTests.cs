@@ -48,6 +48,29 @@ namespace ASPxDemosUpdater.Tests {
             }
         }
 
+        [Theory]
+        [InlineData("Project(\"{E24C65DC-7377-472B-9ABA-BC803B73C61A}\") = \"Web\", \"Web\\\", \"{0B2E4D8A-1F4C-4E44-9D59-0D3A1A2B3C4D}\"\r\nEndProject\r\nGlobal\r\nEndGlobal\r\n")]
+        [InlineData("Microsoft Visual Studio Solution File, Format Version 12.00\r\nGlobal\r\nEndGlobal\r\n")]
+        public void SolutionWithoutAMarkerIsLeftUnchanged(string solution) {
+            using(var box = LayOut(WebConfig)) {
+                box.Write(Sample + "Web.sln", solution);
+                Assert.DoesNotContain("Web.sln", box.Install("CS"));
+                Assert.Equal(solution, box.Read(Sample + "Web.sln"));
+            }
+        }
+
+        [Fact]
+        public void WebApplicationSolutionGetsOneDependency() {
+            using(var box = LayOut(WebConfig)) {
+                box.Write(Sample + "Web.sln", "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Web\", \"Web.csproj\", \"{0B2E4D8A-1F4C-4E44-9D59-0D3A1A2B3C4D}\"\r\nEndProject\r\n");
+                box.Install("CS");
+                var solution = box.Read(Sample + "Web.sln");
+                Assert.StartsWith("Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Web\", \"Web.csproj\", \"{0B2E4D8A-1F4C-4E44-9D59-0D3A1A2B3C4D}\"\r\n\tProjectSection(ProjectDependencies) = postProject\r\n", solution);
+                box.Install("CS");
+                Assert.Equal(solution, box.Read(Sample + "Web.sln"));
+            }
+        }
+
         [Fact]
         public void SolutionOutsideACsFolderGetsTheVbEntry() {
             using(var box = LayOut(WebConfig, sample: "Demos/VB/Web/")) {
