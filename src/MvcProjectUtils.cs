@@ -52,7 +52,7 @@ namespace ASPxDemosUpdater {
         public static string MakeRelativePath(string sourcePath, string targetPath) {
             var sourceURI = new Uri(sourcePath);
             var targetURI = new Uri(targetPath);
-            return sourceURI.MakeRelativeUri(targetURI).ToString().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+            return Uri.UnescapeDataString(sourceURI.MakeRelativeUri(targetURI).ToString()).Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
         }
 
         /// <summary>
@@ -79,7 +79,11 @@ namespace ASPxDemosUpdater {
         protected static string GetAvailableVSVersion() {
             // Checks versions in dictionary order, returning the first whose VisualStudio.DTE key
             // is registered.
-            return KnownVisualStudioVersions.Values.FirstOrDefault(v => Registry.ClassesRoot.OpenSubKey(string.Format("VisualStudio.DTE.{0}", v)) != null);
+            return KnownVisualStudioVersions.Values.FirstOrDefault(v => {
+                using(var key = Registry.ClassesRoot.OpenSubKey(string.Format("VisualStudio.DTE.{0}", v))) {
+                    return key != null;
+                }
+            });
         }
     }
 }

@@ -134,15 +134,18 @@ namespace ASPxDemosUpdater.Tests {
             }
         }
 
-        [Fact]
-        public void ProjectsOfTheSolutionThatReferenceItGetItsBinAssemblies() {
+        [Theory]
+        [InlineData("Shop")]
+        [InlineData("My Shop")]
+        public void ProjectsOfTheSolutionThatReferenceItGetItsBinAssemblies(string folder) {
             using(var box = new Sandbox()) {
-                WriteProject(box, "4.7.2");
-                File.WriteAllText(box[App + "Shop.csproj"], box.Read(App + "Shop.csproj").Replace("<Compile Include", "<Content Include=\"..\\Shop.sln\" /><Compile Include"));
+                var app = "Demos/Web/" + folder + "/";
+                WriteProject(box, "4.7.2", folder: app);
+                File.WriteAllText(box[app + "Shop.csproj"], box.Read(app + "Shop.csproj").Replace("<Compile Include", "<Content Include=\"..\\Shop.sln\" /><Compile Include"));
                 box.Write("Demos/Web/Shop.sln", "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"Lib\", \"Lib\\Lib.csproj\", \"{0C0C0C0C-0000-4000-8000-000000000000}\"\r\nEndProject\r\n");
-                const string lib = "<Project ToolsVersion=\"12.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup>" +
+                var lib = "<Project ToolsVersion=\"12.0\" xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\"><ItemGroup>" +
                     "<Reference Include=\"System.Web.Mvc, Version=5.2.3.0\"><HintPath>..\\packages\\System.Web.Mvc.dll</HintPath></Reference>" +
-                    "<ProjectReference Include=\"..\\Shop\\Shop.csproj\"><Project>{5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f}</Project></ProjectReference></ItemGroup>" +
+                    "<ProjectReference Include=\"..\\" + folder + "\\Shop.csproj\"><Project>{5d6e7f80-1a2b-4c3d-8e9f-0a1b2c3d4e5f}</Project></ProjectReference></ItemGroup>" +
                     "<Import Project=\"$(MSBuildExtensionsPath32)\\Microsoft\\VisualStudio\\v10.0\\WebApplications\\Microsoft.WebApplication.targets\" /></Project>";
                 box.Write("Demos/Web/Lib/Lib.csproj", lib);
                 box.Write("Demos/Web/Other/Other.csproj", lib.Replace("{5d6e", "{0000"));
@@ -151,7 +154,7 @@ namespace ASPxDemosUpdater.Tests {
                 box.Install("Web");
                 var text = box.Read("Demos/Web/Lib/Lib.csproj");
                 Assert.Contains("Include=\"System.Web.Mvc, Version=5.2.7.0\"", text);
-                Assert.Contains("<HintPath>" + Path.Combine("..", "Shop", "bin", "System.Web.Mvc.dll") + "</HintPath>", text);
+                Assert.Contains("<HintPath>" + Path.Combine("..", folder, "bin", "System.Web.Mvc.dll") + "</HintPath>", text);
                 Assert.Contains(@"v10.0\WebApplications\Microsoft.WebApplication.targets"" />", text);
                 Assert.Equal(lib.Replace("{5d6e", "{0000"), box.Read("Demos/Web/Other/Other.csproj"));
             }
