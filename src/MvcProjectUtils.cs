@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using MsBuild = Microsoft.Build.Evaluation;
 using Microsoft.Win32;
 
 namespace ASPxDemosUpdater {
@@ -37,7 +36,7 @@ namespace ASPxDemosUpdater {
         /// <summary>
         /// Several WebPages assemblies map to the same package name, so the map is not reversible.
         /// </summary>
-        public static readonly System.Collections.Generic.IDictionary<string, string> RefNamePakageNameMap = new Dictionary<string, string>() {
+        public static readonly IDictionary<string, string> RefNamePakageNameMap = new Dictionary<string, string>() {
             { SystemWebMvcRefName, MvcPackageName },
             { SystemWebRazorRefName, RazorPackageName },
             { SystemWebPagesRefName, WebPagesPackageName },
