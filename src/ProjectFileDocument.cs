@@ -108,7 +108,7 @@ namespace ASPxDemosUpdater {
             });
             if (solutionParentDir != null) {
                 packagesParentDir = solutionParentDir;
-            };
+            }
             packagesParentDir = Path.Combine(packagesParentDir, "packages");
             // The trailing separator marks the base as a folder, so the relative path starts from
             // inside it.
