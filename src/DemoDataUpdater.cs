@@ -25,11 +25,11 @@ namespace ASPxDemosUpdater {
 		/// Exact text inserted after the WebsiteProperties marker; it doubles as the duplicate
 		/// check, so any change to it stops existing solutions from matching.
 		/// </summary>
-		private const string DemoDataReference = "\r\n\t\tProjectReferences = \"{B681C0F5-978D-45A0-A3B5-6D3860FD749D}|Web.DemoData.v18.2.dll;\"";
+		private const string DemoDataReference = "\r\n\t\tProjectReferences = \"" + DemoDataGuid + "|Web.DemoData.v18.2.dll;\"";
 
 		private const string DemoDataDependency =
 						"\tProjectSection(ProjectDependencies) = postProject" + "\r\n" +
-						"\t\t{B681C0F5-978D-45A0-A3B5-6D3860FD749D} = {B681C0F5-978D-45A0-A3B5-6D3860FD749D}" + "\r\n" +
+						"\t\t" + DemoDataGuid + " = " + DemoDataGuid + "\r\n" +
 						"\tEndProjectSection" + "\r\n";
 
 		/// <summary>
