@@ -89,8 +89,8 @@ namespace ASPxDemosUpdater
             {
                 return null;
             }
-            // Maps major and minor revision into major and revision, e.g. 4.0.40804.0 becomes
-            // 4.0.0.40804 assuming a revision of 40804.
+            // Keeps the major version and, as the revision, the low 16 bits of the revision, e.g.
+            // 4.0.40804.0 becomes 4.0.0.0.
             return new Version(version.Major, 0, 0, version.MinorRevision);
         }
 
